@@ -53,10 +53,10 @@ internal class BitCloneUninstaller
         // without one.
         string dir = InstallDir.TrimEnd('\\').Replace("'", "''");
         string script =
-            "Get-CimInstance Win32_Process -Filter \"Name='chrome.exe' or Name='chrome_proxy.exe' or Name='比特浏览器.exe' or Name='node.exe'\" -ErrorAction SilentlyContinue | " +
+            "Get-CimInstance Win32_Process -Filter \\\"Name='chrome.exe' or Name='chrome_proxy.exe' or Name='比特浏览器.exe' or Name='node.exe'\\\" -ErrorAction SilentlyContinue | " +
             "Where-Object { $_.CommandLine -like '*" + dir + "*' } | " +
             "ForEach-Object { Stop-Process -Id $_.ProcessId -Force -ErrorAction SilentlyContinue }; " +
-            "Get-CimInstance Win32_Process -Filter \"Name='node.exe'\" -ErrorAction SilentlyContinue | " +
+            "Get-CimInstance Win32_Process -Filter \\\"Name='node.exe'\\\" -ErrorAction SilentlyContinue | " +
             "Where-Object { $_.CommandLine -like '*server.js*' -and $_.CommandLine -like '*" + dir + "*' } | " +
             "ForEach-Object { Stop-Process -Id $_.ProcessId -Force -ErrorAction SilentlyContinue }";
         try

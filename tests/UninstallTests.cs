@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using Xunit;
 
+// Runs the built exe under mono as users do: from inside a scratch install folder, with a scratch
 // home, stubs/ first on PATH and MONO_IOMAP=all. One class, so that no two tests run at once.
 public sealed class UninstallTests : IDisposable
 {
@@ -30,11 +31,15 @@ public sealed class UninstallTests : IDisposable
         File.WriteAllText(Path.Combine(InstallDir, "data/port.txt"), "23568\n");
         Process service = Service(23568);
         string[] shortcuts = new[] { "Desktop", "桌面", "OneDrive/Desktop", ".config/Microsoft/Windows/Start Menu/Programs" }.Select(Shortcut).ToArray();
+        Process inside = Start("bash", "-c", "exec -a \"$0\" sleep 60", InstallDir + "/chrome.exe");
+        Process outside = Start("bash", "-c", "exec -a \"$0\" sleep 60", scratch + "/chrome.exe");
 
         Process run = Uninstall(null, "--silent");
         Assert.True(run.WaitForExit(60000));
         Assert.Equal(0, run.ExitCode);
         Assert.True(service.WaitForExit(5000), "the service got no shutdown");
+        Assert.True(inside.WaitForExit(5000), "the app process in the install folder still runs");
+        Assert.False(outside.HasExited);
         Assert.All(shortcuts, s => Assert.False(File.Exists(s), s));
         Assert.False(Directory.Exists(KeyDir));
         Assert.True(Eventually(() => !Directory.Exists(InstallDir), 15), "the install folder stays");
