@@ -2,14 +2,11 @@
 // It listens on 127.0.0.1 at PORT (23567 when none), answers POST /api/shutdown, then exits.
 const http = require('http');
 const port = Number(process.argv[2] || 23567);
-const server = http.createServer((req, res) => {
+http.createServer((req, res) => {
     if (req.method === 'POST' && req.url === '/api/shutdown') {
-        res.end('ok');
-        console.log('shutdown');
-        server.close();
-        process.exit(0);
+        res.end('ok', () => process.exit(0));
+        return;
     }
     res.statusCode = 404;
     res.end();
-});
-server.listen(port, '127.0.0.1');
+}).listen(port, '127.0.0.1');
