@@ -84,8 +84,7 @@ public sealed class UninstallTests : IDisposable
         psi.Environment["PATH"] = Root + "/stubs:" + psi.Environment["PATH"];
         psi.Environment["MONO_IOMAP"] = "all";
         psi.Environment["DISPLAY"] = display;
-        started.Add(Process.Start(psi)!);
-        return started[^1];
+        return Start(psi);
     }
 
     Process Service(int port)
@@ -119,9 +118,11 @@ public sealed class UninstallTests : IDisposable
         return p.StandardOutput.ReadToEnd().Trim();
     }
 
-    Process Start(string file, params string[] args)
+    Process Start(string file, params string[] args) => Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true });
+
+    Process Start(ProcessStartInfo psi)
     {
-        started.Add(Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true })!);
+        started.Add(Process.Start(psi)!);
         return started[^1];
     }
 
