@@ -26,7 +26,7 @@ internal class BitCloneUninstaller
                 req.Timeout = 1500;
                 // The response is only disposed. A refused connection, a timeout after 1.5 seconds
                 // or an error status is swallowed, and the process kill below still runs.
-                using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) { }
+                using (req.GetResponse()) { }
             }
             catch { }
         }
